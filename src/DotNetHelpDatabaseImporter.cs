@@ -73,7 +73,7 @@ namespace TELTATRO.IndexingSqlKit
                 ExecContext.ThrowOnAborted();
 
                 IUrl newUrl = url.ToRootFrom(remoteSite);
-                Database.AcquireFileID(newUrl);
+                Database.AcquireFileID(newUrl, 0);
             }
 
             ExecContext.SetProgress(0, db.Database.Values.Count);

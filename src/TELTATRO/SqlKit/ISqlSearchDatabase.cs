@@ -1,0 +1,6 @@
+namespace TELTATRO.SqlKit
+{
+    public interface ISqlSearchDatabase
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace TELTATRO.XmlKit
+{
+    public static class XmlLanguageManager
+    {
+        public enum SearchType
+        {
+            WordAndStem
+        }
+    }
+}
