@@ -429,9 +429,6 @@ namespace TELTATRO.IndexingSqlKit
             mInfoDocument = new XmlDocument();
             mInfoDocument.InnerXml = "<DatabaseSourceInfo/>";
             XmlNodeWrapper.SetAttribute(mInfoDocument.DocumentElement, "HelpSystem", mSourceUrl.ToString());
-            // Written before the Flare branch reads BuildTime, so this holds the value set from
-            // outside, while the folder name below uses the value read from the source.
-            XmlNodeWrapper.SetAttribute(mInfoDocument.DocumentElement, "HelpSystemBuildTime", mHelpSystemBuildTime);
             XmlNodeWrapper.SetAttribute(mInfoDocument.DocumentElement, "HelpSystemGuid", mHelpSystemGuid);
             XmlNodeWrapper.SetAttribute(mInfoDocument.DocumentElement, "DatabaseVersion", SearchDatabaseWrapper.DatabaseVersion);
 
@@ -452,6 +449,9 @@ namespace TELTATRO.IndexingSqlKit
                 if (mContentBaseUrl == null)
                     mContentBaseUrl = mSourceUrl.ToFolder();
             }
+            // Written once the Flare branch has read BuildTime, so the info records the source's build
+            // time, which the reuse check in Import compares with the source again.
+            XmlNodeWrapper.SetAttribute(mInfoDocument.DocumentElement, "HelpSystemBuildTime", mHelpSystemBuildTime);
             
             // For a local file Host may be empty, giving a name that starts with "_".
             name = mSourceUrl.Host + "_" + name;

@@ -1,4 +1,3 @@
-using System.IO;
 using TELTATRO.CoreKit;
 using TELTATRO.IndexingBaseKit;
 using TELTATRO.IndexingSqlKit;
@@ -13,7 +12,7 @@ namespace TELTATRO.IndexingSqlKit.Tests
         [Fact]
         public void InstalledDatabaseFindsAnAddedEntry()
         {
-            using (SearchDatabaseWrapper db = SearchDatabaseWrapper.InstallDatabase(TempFolder(), "Search", false))
+            using (SearchDatabaseWrapper db = SearchDatabaseWrapper.InstallDatabase(TestFiles.TempFolder(), "Search", false))
             {
                 int topic = db.AddSourceFile(new Url("Content/Welcome.htm") { Title = "Welcome" }, 0, null);
                 db.AddTopicEntry("instal", new IndexEntry { Phrase = "installing", TopicId = topic, WordIndex = 4, Rating = 3 });
@@ -24,11 +23,6 @@ namespace TELTATRO.IndexingSqlKit.Tests
                 Assert.Equal(4, found.WordIndex);
                 Assert.Equal(3, found.Rating);
             }
-        }
-
-        internal static IUrl TempFolder()
-        {
-            return new Url(Path.GetTempPath()).AddFolder(Path.GetRandomFileName());
         }
     }
 }

@@ -72,11 +72,12 @@ namespace TELTATRO.CoreKit
         }
 
         /// <summary>
-        /// An absolute second argument stays as it is; a relative one is resolved against folder.
+        /// An absolute second argument stays as it is; a relative one is resolved against folder,
+        /// and a missing one gives the folder.
         /// </summary>
         public Url(IUrl folder, string relative)
         {
-            string url = Parse(relative);
+            string url = Parse(relative ?? "");
             mText = IsAbsolute(url) ? url : Normalize(WithSlash(folder.ToString()) + url);
         }
 
