@@ -245,17 +245,18 @@ namespace TELTATRO.CoreKit
 
         /// <summary>
         /// Folds "." and "name/.." segments, so a relative path that climbs out of its folder shows
-        /// where it lands.
+        /// where it lands; an http url's host stays.
         /// </summary>
         private static string Normalize(string url)
         {
             var parts = new List<string>();
+            int first = IsHttp(url) ? 3 : 0;
             foreach (string part in url.Replace('\\', '/').Split('/'))
             {
                 int last = parts.Count - 1;
                 if (part == ".")
                     continue;
-                if (part == ".." && last >= 0 && parts[last] != ".." && parts[last] != "")
+                if (part == ".." && last >= first && parts[last] != ".." && parts[last] != "")
                     parts.RemoveAt(last);
                 else
                     parts.Add(part);
