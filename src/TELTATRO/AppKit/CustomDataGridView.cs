@@ -13,7 +13,7 @@ namespace TELTATRO.AppKit
             AutoGenerateColumns = false;
         }
 
-        public DataGridViewColumn AddStandardTextColumn(string name, string header)
+        public void AddStandardTextColumn(string name, string header)
         {
             var column = new DataGridViewTextBoxColumn
             {
@@ -23,13 +23,12 @@ namespace TELTATRO.AppKit
                 ReadOnly = true
             };
             Columns.Add(column);
-            return column;
         }
 
         /// <summary>
         /// An empty column that takes up the width left over.
         /// </summary>
-        public DataGridViewColumn AddFillerColumn()
+        public void AddFillerColumn()
         {
             var column = new DataGridViewTextBoxColumn
             {
@@ -38,7 +37,6 @@ namespace TELTATRO.AppKit
                 AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill
             };
             Columns.Add(column);
-            return column;
         }
 
         public void LoadTable(DataTable table)
