@@ -363,13 +363,22 @@ namespace TELTATRO.IndexingSqlKit
                             FileSystem.Shared.DeleteFolder(mOutputFolder);
                     }
                     else
+                    {
+                        mDatabase.Connect();
                         return;
+                    }
                 }
 
                 // The plain names are tried first, then the .gif-suffixed copies.
+                // When neither pair can be copied and connected, the cache file is not copied and
+                // no database is returned, so the import reports failure and the next one retries.
                 if (!TryDownloadDatabaseFiles(dataBaseFileSdf_NotGif, dataBaseFileMcsdb_NotGif))
                 {
-                    TryDownloadDatabaseFiles(dataBaseFileSdf_GIF, dataBaseFileMcsdb_GIF);
+                    if (!TryDownloadDatabaseFiles(dataBaseFileSdf_GIF, dataBaseFileMcsdb_GIF))
+                    {
+                        Clear();
+                        return;
+                    }
                 }
                 CopyFileToFolder(mSourceUrl, OutputFolder, null, null);
                 return;
@@ -477,7 +486,7 @@ namespace TELTATRO.IndexingSqlKit
             mOutputUrl = localFolder.AddFile(mSourceUrl.Name);
 
             XmlNodeWrapper.SetAttribute(mInfoDocument.DocumentElement, "SearchDatabase", mInfoUrl.ToFolder(), mSdfUrl);
-            XmlNodeWrapper.SetAttribute(mInfoDocument.DocumentElement, "SearchDatabaseInfo", mSdfInfoUrl.ToFolder(), mSdfUrl);
+            XmlNodeWrapper.SetAttribute(mInfoDocument.DocumentElement, "SearchDatabaseInfo", mSdfInfoUrl.ToFolder(), mSdfInfoUrl);
         }
 
         protected virtual bool TryGatherDataFiles()

@@ -688,7 +688,7 @@ WHERE     (PhraseDefinition.Text LIKE @sqlpattern)
 		public List<IndexEntry> LookupStem(string stem)
 		{
 			List<IndexEntry> entries = new List<IndexEntry>();
-			int stemid = AcquireStemID(stem);
+			int stemid = GetStemID(stem);
 
 			string cmdString =
 				" SELECT PhraseDefinition.Text, Phrase.TopicID, Phrase.WordIndex, Phrase.StartPosition, Phrase.EndPosition, Phrase.Ranking" +
@@ -1094,7 +1094,7 @@ WHERE     (PhraseDefinition.Text LIKE @sqlpattern)
 					try
 					{
 						object val = cmd.ExecuteScalar();
-						if (val == null)
+						if (val == null || val is DBNull)
 						{
 							return -1;
 						}
@@ -1248,9 +1248,9 @@ WHERE     (PhraseDefinition.Text LIKE @sqlpattern)
 
 		public void IncrementChangeCount()
 		{
-			long count = GetChangeCount();
 			lock (Connection)
 			{
+				long count = GetChangeCount();
 				try
 				{
 					InitAdminTable();

@@ -33,7 +33,10 @@ namespace TELTATRO.IndexingSqlKit.Tests
                 db.AcquireStemID("later");
             }
             using (DatabaseImporter reused = TestFiles.Import(sourceCache, output))
+            {
+                Assert.Equal(6, reused.Database.CountPhrases());
                 Assert.DoesNotContain("later", Stems(reused.SdfUrl));
+            }
 
             var info = new XmlDocument();
             XmlDocumentWrapper.Load(info, sourceCache);
@@ -41,6 +44,21 @@ namespace TELTATRO.IndexingSqlKit.Tests
             XmlDocumentWrapper.Save(info, sourceCache);
             using (DatabaseImporter replaced = TestFiles.Import(sourceCache, output))
                 Assert.Contains("later", Stems(replaced.SdfUrl));
+        }
+
+        [Fact]
+        public void CacheWithoutItsDatabaseIsNotCopiedAndGivesNoDatabase()
+        {
+            IUrl cache;
+            using (DatabaseImporter source = TestFiles.Import(TestFiles.SampleHelp, TestFiles.TempFolder()))
+                cache = source.CacheInfoUrl;
+            FileSystem.Shared.DeleteFolder(cache.ToFolder().AddFolder("Data"));
+
+            using (DatabaseImporter importer = TestFiles.Import(cache, TestFiles.TempFolder()))
+            {
+                Assert.Null(importer.SearchDatabase);
+                Assert.False(importer.CacheInfoUrl.DoesFileExist());
+            }
         }
 
         private static List<string> Stems(IUrl sdf)

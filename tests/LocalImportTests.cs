@@ -32,6 +32,7 @@ namespace TELTATRO.IndexingSqlKit.Tests
                 var info = new XmlDocument();
                 XmlDocumentWrapper.Load(info, importer.CacheInfoUrl);
                 Assert.Equal("2026-12-01T10:00:00.0000000", info.DocumentElement.GetAttribute("HelpSystemBuildTime"));
+                Assert.Equal("Search.mcsdb", info.DocumentElement.GetAttribute("SearchDatabaseInfo"));
 
                 SearchDatabaseWrapper db = importer.Database;
                 DataTable topics = db.LookupTopics();

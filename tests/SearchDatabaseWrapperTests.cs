@@ -18,6 +18,7 @@ namespace TELTATRO.IndexingSqlKit.Tests
         {
             using (SearchDatabaseWrapper db = SearchDatabaseWrapper.InstallDatabase(TestFiles.TempFolder(), "Search", false))
             {
+                Assert.Equal(-1, db.LastTopicID);
                 int topic = db.AddSourceFile(new Url("Content/Welcome.htm") { Title = "Welcome" }, 0, null);
                 db.AddTopicEntry("instal", new IndexEntry { Phrase = "installing", TopicId = topic, WordIndex = 4, Rating = 3 });
 
@@ -59,6 +60,7 @@ namespace TELTATRO.IndexingSqlKit.Tests
             using (SearchDatabaseWrapper db = Populated(false))
             {
                 Assert.Equal(new[] { 1, 0 }, db.LookupStem("instal").Select(e => e.TopicId));
+                Assert.Empty(db.LookupStem("nosuch"));
                 Assert.Equal(3, db.LookupPattern("instal*").Count);
                 Assert.Equal("installing", Assert.Single(db.LookupPattern("installing")).Phrase);
 
