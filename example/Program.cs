@@ -43,6 +43,12 @@ namespace Example
                 Console.WriteLine("Output: " + worker.OutputUrl);
                 Console.WriteLine("Database: " + worker.OutputSdfUrl);
                 Console.WriteLine("Cache info: " + worker.OutputCacheInfoUrl);
+                if (!worker.Success)
+                {
+                    exitCode = 1;
+                    form.Close();
+                    return;
+                }
 
                 var database = new SearchDatabaseWrapper(worker.OutputSdfUrl);
                 phrases.LoadDatabase(database);

@@ -27,7 +27,6 @@ namespace TELTATRO.CoreKit
         IUrl ToExtension(string extension);
         IUrl ToRelative(IUrl folder);
         IUrl ToRootFrom(IUrl folder);
-        Url ToUrl();
         string ToFileSystemPath();
         bool DoesFileExist();
         bool DoesDirectoryExist();
@@ -153,11 +152,6 @@ namespace TELTATRO.CoreKit
         public IUrl ToRootFrom(IUrl folder)
         {
             return new Url(folder, this) { Title = Title };
-        }
-
-        public Url ToUrl()
-        {
-            return this;
         }
 
         public string ToFileSystemPath()
