@@ -404,11 +404,11 @@ namespace TELTATRO.IndexingSqlKit
 			}
 			else
 			{
-				AddTopicEntries1(stems, entry);
+				InsertTopicEntries(stems, entry);
 			}
 		}
 
-		private void AddTopicEntries1(List<string> stems, IndexEntry entry)
+		private void InsertTopicEntries(List<string> stems, IndexEntry entry)
 		{
 			lock (Connection)
 			{
