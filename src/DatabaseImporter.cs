@@ -46,7 +46,7 @@ namespace TELTATRO.IndexingSqlKit
         /// Part of the cache folder name, so raising it gives every source a new folder and leaves
         /// older caches unused.
         /// </summary>
-        private int smImporterVersion = 2;
+        private int mImporterVersion = 2;
 
         protected abstract void DoImport();
 
@@ -348,15 +348,13 @@ namespace TELTATRO.IndexingSqlKit
 
                 if (mInfoUrl.DoesFileExist())
                 {
-                    XmlDocument SearchInfoDoc;
-                    SearchInfoDoc = new XmlDocument();
-                    XmlDocumentWrapper.Load(SearchInfoDoc, mInfoUrl);
-                    DateTime infoDocBuildTime = XmlNodeWrapper.GetAttributeDateTime(SearchInfoDoc.DocumentElement, "LastCacheBuildTime", DateTime.MinValue);
-                    DateTime sourceDocBuildTime;
+                    XmlDocument searchInfoDoc = new XmlDocument();
+                    XmlDocumentWrapper.Load(searchInfoDoc, mInfoUrl);
+                    DateTime infoDocBuildTime = XmlNodeWrapper.GetAttributeDateTime(searchInfoDoc.DocumentElement, "LastCacheBuildTime", DateTime.MinValue);
                     // A missing source time defaults to now, so a cache whose time is not later is
                     // rebuilt; a cache with no time of its own defaults to MinValue and is always
                     // rebuilt.
-                    sourceDocBuildTime = XmlNodeWrapper.GetAttributeDateTime(SourceDocument.DocumentElement, "LastCacheBuildTime", DateTime.Now);
+                    DateTime sourceDocBuildTime = XmlNodeWrapper.GetAttributeDateTime(SourceDocument.DocumentElement, "LastCacheBuildTime", DateTime.Now);
                     
                     if (infoDocBuildTime < sourceDocBuildTime)
                     {
@@ -467,11 +465,11 @@ namespace TELTATRO.IndexingSqlKit
             // Host, name, importer version, database version, url hash, build time hash and guid
             // together key the cache, so a change to any of them selects a different folder
             // instead of reusing the old one.
-            string smallname = name + "_" + smImporterVersion.ToString() + "_" + SearchDatabaseWrapper.DatabaseVersion.ToString() +
-                "_" + ((uint)((object)mSourceUrl).GetHashCode()).ToString() + "_" + ((uint)mHelpSystemBuildTime.GetHashCode()) +
+            string folderName = name + "_" + mImporterVersion.ToString() + "_" + SearchDatabaseWrapper.DatabaseVersion.ToString() +
+                "_" + ((uint)mSourceUrl.GetHashCode()).ToString() + "_" + ((uint)mHelpSystemBuildTime.GetHashCode()) +
                 "_" + mHelpSystemGuid;
             
-            IUrl localFolder = localDatabaseFolder.AddFolder(smallname);
+            IUrl localFolder = localDatabaseFolder.AddFolder(folderName);
 
             mOutputFolder = localFolder;
             
