@@ -127,7 +127,7 @@ namespace TELTATRO.IndexingSqlKit
             if (mProgressMax == 0)
             {
                 mProgressMax = 100;
-                ExecContext.SetProgress(0, 100);
+                ExecContext.SetProgress(0, mProgressMax);
             }
             else
             {

@@ -1013,9 +1013,9 @@ WHERE     (PhraseDefinition.Text LIKE @sqlpattern)
 							while (reader.Read())
 							{
 								int columnIndex = 0;
-								string result = rdr.GetString(columnIndex++);
+								string path = rdr.GetString(columnIndex++);
 								string title = rdr.GetString(columnIndex++);
-								return new Url(result) { Title = title };
+								return new Url(path) { Title = title };
 							}
 							return null;
 						}
